@@ -4,6 +4,8 @@ using DraneNix.Core.Models;
 using DraneNix.Core.Models.Node;
 using DraneNix.Core.Models.User;
 using System.DirectoryServices.AccountManagement;
+using Ralriro.Common.Node;
+using UserRequest = Ralriro.Common.User.UserRequest;
 
 namespace DraneNix.NodeEngine
 {

@@ -52,7 +52,7 @@ namespace DraneNix.NodeEngine.Implementations
             }
         }
         /// <summary>
-        /// Turns the 21-byte bitmap into time ranges, one for each run of allowed half-hour slots
+        /// Turns the 21-byte bitmap into time ranges, one for each run of allowed one-hour slots
         /// per day.
         /// </summary>
         public IEnumerable<IUserLogonPermittedTimeService.LogonTimeSlot> GetPermittedLogonTimes(string id)
@@ -60,8 +60,8 @@ namespace DraneNix.NodeEngine.Implementations
             var user = FindUserById(id);
             
             var bits = user.PermittedLogonTimes;
-            // 7 days x 48 half-hour slots = 336 bits = 42 bytes, yet this requires exactly 21
-            // bytes; any other length, or no restriction (null), returns an empty list.
+            // 7 days x 24 one-hour slots = 168 bits = 21 bytes; any other length, or no
+            // restriction (null), returns an empty list.
             if (bits == null || bits.Length != 21)
                 return Array.Empty<IUserLogonPermittedTimeService.LogonTimeSlot>();
  
@@ -71,11 +71,11 @@ namespace DraneNix.NodeEngine.Implementations
             {
                 int? slotStart = null;
  
-                for (int slot = 0; slot < 48; slot++)
+                for (int slot = 0; slot < 24; slot++)
                 {
                     // Bits are numbered most-significant first in each byte. Example: day 1, slot
-                    // 3 gives bit 51, byte 6, bit 7-3=4.
-                    int bitIndex = day * 48 + slot;
+                    // 3 gives bit 27, byte 3, bit 7-3=4.
+                    int bitIndex = day * 24 + slot;
                     int byteIndex = bitIndex / 8;
                     // The bit order assumed here must match the order BuildPermittedLogonTimes
                     // writes, or the slots read back will not match the slots that were set.
@@ -92,8 +92,8 @@ namespace DraneNix.NodeEngine.Implementations
                         result.Add(new IUserLogonPermittedTimeService.LogonTimeSlot
                         {
                             Day = (IUserLogonPermittedTimeService.LogonDay)day,
-                            Start = TimeSpan.FromMinutes(slotStart.Value * 30),
-                            End   = TimeSpan.FromMinutes(slot * 30)
+                            Start = TimeSpan.FromHours(slotStart.Value),
+                            End   = TimeSpan.FromHours(slot)
                         });
                         slotStart = null;
                     }
@@ -106,7 +106,7 @@ namespace DraneNix.NodeEngine.Implementations
                     result.Add(new IUserLogonPermittedTimeService.LogonTimeSlot
                     {
                         Day = (IUserLogonPermittedTimeService.LogonDay)day,
-                        Start = TimeSpan.FromMinutes(slotStart.Value * 30),
+                        Start = TimeSpan.FromHours(slotStart.Value),
                         End   = TimeSpan.FromHours(24)
                     });
                 }

@@ -3,6 +3,7 @@ using DraneNix.Core.Models.User.Domain;
 using DraneNix.Infrastructure.Persistence;
 using DraneNix.NodeEngine.Persistence.Abstractions;
 using MySql.Data.MySqlClient;
+using System.Data;
 
 namespace DraneNix.NodeEngine.Persistence;
 
@@ -395,7 +396,7 @@ FROM group_tree;
         var nodes = new Dictionary<Guid, GroupNode>();
         var parents = new Dictionary<Guid, Guid?>();
 
-        await using MySqlDataReader reader = await cmd.ExecuteReaderAsync(ct);
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
         int parentOrdinal = reader.GetOrdinal("ParentId");
         while (await reader.ReadAsync(ct))
         {
@@ -497,7 +498,7 @@ FROM group_tree;
         var nodes = new Dictionary<Guid, GroupNode>();
         var parents = new Dictionary<Guid, Guid?>();
 
-        await using MySqlDataReader reader = await cmd.ExecuteReaderAsync(ct);
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
         int parentOrdinal = reader.GetOrdinal("ParentId");
         while (await reader.ReadAsync(ct))
         {
@@ -755,7 +756,7 @@ WHERE Id IN ({inClause});";
 
         var existingGroups = new List<Guid>();
 
-        await using MySqlDataReader reader = await cmd.ExecuteReaderAsync(ct);
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {
             Guid id = reader.GetRequiredGuidBinary("Id");

@@ -12,7 +12,7 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
         /// A null selection maps to a bare value: "1" only when state is true, "0" for false or
         /// null. List keys and elements stay at their defaults.
         /// </summary>
-        public static PolicySelection FromProto(Ralriro.Common.Policy.PolicySelection selection, bool? state = null)
+        public static PolicySelection FromProto(DraneNix.Mesh.Master.Grpc.Operator.V1.PolicySelection selection, bool? state = null)
         {
             if (selection == null)
             {
@@ -40,7 +40,7 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
         /// Child items pass to the item overload below, which in turn maps its own children; depth
         /// follows the message.
         /// </summary>
-        private static PolicyElementSelection FromProto(Ralriro.Common.Policy.PolicyElementSelection selection)
+        private static PolicyElementSelection FromProto(DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementSelection selection)
         {
 
             return new PolicyElementSelection()
@@ -51,7 +51,7 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
             };
 
         }
-        private static DraneNix.Core.Models.Policy.PolicyElementItemSelection FromProto(Ralriro.Common.Policy.PolicyElementItemSelection selection)
+        private static DraneNix.Core.Models.Policy.PolicyElementItemSelection FromProto(DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementItemSelection selection)
         {
 
             return new PolicyElementItemSelection()
@@ -70,12 +70,12 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
         /// Mirrors the FromProto overload: a null selection with state true gives "1", otherwise
         /// "0".
         /// </summary>
-        public static Ralriro.Common.Policy.PolicySelection ToProto(PolicySelection selection, bool? state = null)
+        public static DraneNix.Mesh.Master.Grpc.Operator.V1.PolicySelection ToProto(PolicySelection selection, bool? state = null)
         {
             if (selection == null)
             {
                 var value = state == true ? "1" : "0";
-                return new Ralriro.Common.Policy.PolicySelection()
+                return new DraneNix.Mesh.Master.Grpc.Operator.V1.PolicySelection()
                 {
                     Value = value,
                 };
@@ -84,7 +84,7 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
             {
                 // Repeated protobuf fields are read-only, so collection initializers add to them
                 // instead of assigning.
-                return new Ralriro.Common.Policy.PolicySelection()
+                return new DraneNix.Mesh.Master.Grpc.Operator.V1.PolicySelection()
                 {
                     Value = selection.Value,
                     ListKeys = { selection.ListKeys.ToList() },
@@ -94,10 +94,10 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
 
         }
 
-        private static Ralriro.Common.Policy.PolicyElementSelection ToProto(DraneNix.Core.Models.Policy.PolicyElementSelection selection)
+        private static DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementSelection ToProto(DraneNix.Core.Models.Policy.PolicyElementSelection selection)
         {
 
-            return new Ralriro.Common.Policy.PolicyElementSelection()
+            return new DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementSelection()
             {
                 Value = selection.Value,
                 IdName = selection.IdName,
@@ -105,10 +105,10 @@ namespace DraneNix.PolicyEngine.Persistence.Mapping
             };
 
         }
-        private static Ralriro.Common.Policy.PolicyElementItemSelection ToProto(DraneNix.Core.Models.Policy.PolicyElementItemSelection selection)
+        private static DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementItemSelection ToProto(DraneNix.Core.Models.Policy.PolicyElementItemSelection selection)
         {
 
-            return new Ralriro.Common.Policy.PolicyElementItemSelection()
+            return new DraneNix.Mesh.Master.Grpc.Operator.V1.PolicyElementItemSelection()
             {
                 Value = selection.Value,
                 IdName = selection.IdName,

@@ -1,0 +1,6 @@
+namespace DraneNix.NodeEngine.LocalPolicies.Abstractions;
+
+/// <summary>
+/// The result of one PowerShell script run.
+/// </summary>
+public sealed record PowerShellResult;

@@ -1,0 +1,6 @@
+namespace DraneNix.NodeEngine.LocalPolicies.FailedLogon;
+
+/// <summary>
+/// The failed-logon lockout policy in effect for one account.
+/// </summary>
+public sealed record FailedLogonPolicySnapshot;
