@@ -407,7 +407,15 @@ public sealed class MariaDBUserRepository : IUserRepository
 
         while (await reader.ReadAsync(ct))
         {
-            result.Add(_groupEntityMapper.Map(reader));
+            // The query selects only these four columns, so they are read here rather than through
+            // the full group mapper.
+            result.Add(new GroupEntity
+            {
+                Id = reader.GetRequiredGuidBinary("Id"),
+                Name = reader.GetNullableString("Name"),
+                DisplayName = reader.GetNullableString("DisplayName"),
+                Sid = reader.GetNullableString("Sid")
+            });
         }
 
         return result;
@@ -516,7 +524,8 @@ public sealed class MariaDBUserRepository : IUserRepository
     }
 
     /// <summary>
-    /// Lists the SID of every agent link the user has, across all agents.
+    /// Lists the SID of every agent link the user has, across all agents; links without a SID are
+    /// left out.
     /// </summary>
     public async Task<IReadOnlyList<string>> GetAllSidsById(Guid userId, CancellationToken ct)
     {
@@ -539,6 +548,11 @@ public sealed class MariaDBUserRepository : IUserRepository
 
         while (await reader.ReadAsync(ct))
         {
+            // Links written by SetUserAgentsAsync have no Sid; those rows are skipped.
+            if (reader.IsDBNull("Sid"))
+            {
+                continue;
+            }
             result.Add(reader.GetString("Sid"));
         }
 

@@ -27,6 +27,7 @@ public interface IGroupService
     Task<IReadOnlyList<GroupEntity>> GetChildGroupsAsync(Guid groupId, CancellationToken ct);
     Task<IReadOnlyList<GroupEntity>> GetParentGroupsAsync(Guid groupId, CancellationToken ct);
     Task<IReadOnlyList<GroupNode>> GetFullTreeAsync(CancellationToken ct);
+    Task<IReadOnlyList<GroupNode>> GetFullTreeByCategoryIdAsync(Guid categoryId, CancellationToken ct);
     /// <summary>
     /// Replaces the whole set of child groups, so ids left out of childIds are no longer children.
     /// </summary>

@@ -164,6 +164,12 @@ namespace DraneNix.NodeEngine.Application.Services
             return await _repository.GetFullTreeAsync(ct);
         }
 
+        public async Task<IReadOnlyList<GroupNode>> GetFullTreeByCategoryIdAsync(Guid categoryId, CancellationToken ct = default)
+        {
+            _logger.LogDebug("Get group tree of category {CategoryId}", categoryId);
+            return await _repository.GetFullTreeByCategoryIdAsync(categoryId, ct);
+        }
+
         /// <summary>
         /// The whole child list is handed to the repository in one call; an empty collection is
         /// passed through as is, and its meaning depends on the repository.
