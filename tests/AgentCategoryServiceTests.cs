@@ -25,7 +25,7 @@ public class AgentCategoryServiceTests
         var node = (await _db.Categories.GetFullTreeAsync(_ct)).Single(n => n.Category.Id == root);
         Assert.Equal([leafA, leafB], node.Children.Select(c => c.Category.Id).Order());
         Assert.Equal([leafA, leafB], (await _db.Categories.GetChildrenAsync(root, _ct)).Select(c => c.Id).Order());
-        Assert.Equal([agentA, agentB], (await _db.Categories.GetAgentsInSubtreeAsync(root, _ct)).Order());
+        Assert.Equal(new[] { agentA, agentB }.Order(), (await _db.Categories.GetAgentsInSubtreeAsync(root, _ct)).Order());
         Assert.Equal(leafB, await _db.Categories.GetCategoryByAgent(agentB, _ct));
 
         await _db.Categories.RemoveAgentCategoryAgentAsync(leafA, agentA, _ct);

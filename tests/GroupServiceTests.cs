@@ -64,7 +64,7 @@ public class GroupServiceTests
         var full = Find(await _db.Groups.GetFullTreeAsync(_ct), root);
         var byCategory = Assert.Single(await _db.Groups.GetFullTreeByCategoryIdAsync(category, _ct));
 
-        Assert.Equal([child, outside], full.Children.Select(n => n.Group.Id!.Value).Order());
+        Assert.Equal(new[] { child, outside }.Order(), full.Children.Select(n => n.Group.Id!.Value).Order());
         Assert.Equal(root, byCategory.Group.Id);
         Assert.Equal(grandChild, Find(Find(byCategory.Children, child).Children, grandChild).Group.Id);
         Assert.Single(byCategory.Children);
