@@ -1,13 +1,18 @@
 #!/usr/bin/env bash
 # Builds the whole solution and runs every test. MariaDB (from Debian's packages, installed when
 # missing) runs as a throwaway server on 127.0.0.1 with its data in a temporary folder, and is
-# stopped at the end, also when tests fail.
+# stopped at the end, also when tests fail. The stand-in wsl.exe (stubs/wsl) goes on PATH, with its
+# state and the event-log stand-in's folder in the same temporary folder; the WSL tests build their
+# distributions from the static busybox.
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v mariadbd >/dev/null 2>&1 && [ ! -x /usr/sbin/mariadbd ]; then
+missing=()
+command -v mariadbd >/dev/null 2>&1 || [ -x /usr/sbin/mariadbd ] || missing+=(mariadb-server)
+dpkg -s busybox-static >/dev/null 2>&1 || missing+=(busybox-static)
+if [ ${#missing[@]} -gt 0 ]; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
+    DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}"
 fi
 export PATH="$PATH:/usr/sbin"
 
@@ -35,5 +40,6 @@ GRANT ALL ON dranenix.* TO 'dranenix'@'127.0.0.1';
 SQL
 mariadb --socket="$work/db.sock" -uroot dranenix < 004_DraneNixNodeEngine/src/Persistence/MariaDB/schema.sql
 export DRANENIX_MARIADB="Server=127.0.0.1;Port=$port;Database=dranenix;User ID=dranenix;Password=dranenix"
+export PATH="$PWD/stubs/wsl:$PATH" DRANENIX_WSL_STATE="$work/wsl" DRANENIX_EVENTLOG_DIR="$work/eventlog"
 
 dotnet test DraneNix.slnx
