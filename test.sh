@@ -3,7 +3,8 @@
 # missing) runs as a throwaway server on 127.0.0.1 with its data in a temporary folder, and is
 # stopped at the end, also when tests fail. The stand-in wsl.exe (stubs/wsl) goes on PATH, with its
 # state and the event-log stand-in's folder in the same temporary folder; the WSL tests build their
-# distributions from the static busybox.
+# distributions from the static busybox. The Native Wifi stand-in (stubs/nativewifi) is built with
+# gcc as wlanapi.dll and found through LD_LIBRARY_PATH, its interfaces in a temporary folder too.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -41,5 +42,8 @@ SQL
 mariadb --socket="$work/db.sock" -uroot dranenix < 004_DraneNixNodeEngine/src/Persistence/MariaDB/schema.sql
 export DRANENIX_MARIADB="Server=127.0.0.1;Port=$port;Database=dranenix;User ID=dranenix;Password=dranenix"
 export PATH="$PWD/stubs/wsl:$PATH" DRANENIX_WSL_STATE="$work/wsl" DRANENIX_EVENTLOG_DIR="$work/eventlog"
+mkdir -p "$work/native" "$work/wlan"
+gcc -shared -fPIC -o "$work/native/wlanapi.dll" stubs/nativewifi/wlanapi.c
+export LD_LIBRARY_PATH="$work/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" DRANENIX_WLAN_DIR="$work/wlan"
 
 dotnet test DraneNix.slnx
