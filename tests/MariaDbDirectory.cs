@@ -14,7 +14,7 @@ namespace DraneNix.Tests;
 /// </summary>
 public sealed class MariaDbDirectory
 {
-    public static readonly string ConnectionString = Environment.GetEnvironmentVariable("DRANENIX_MARIADB")
+    public static string ConnectionString => Environment.GetEnvironmentVariable("DRANENIX_MARIADB")
         ?? throw new InvalidOperationException("DRANENIX_MARIADB is not set; run the tests through test.sh");
 
     public UserService Users { get; }
