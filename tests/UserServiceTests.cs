@@ -74,6 +74,25 @@ public class UserServiceTests
     }
 
     [Fact]
+    public async Task DeletingAUserOrGroupRemovesTheirLinks()
+    {
+        var solo = await CreateGroupAsync(maxUsers: 1);
+        var leaving = await CreateUserAsync();
+        await _db.Users.SetUserGroupsAsync(leaving, [solo], _ct);
+        await _db.Users.DeleteAsync(leaving, _ct);
+        var joining = await CreateUserAsync();
+        await _db.Users.SetUserGroupsAsync(joining, [solo], _ct);
+
+        var top = await CreateGroupAsync();
+        var middle = await CreateGroupAsync(parentId: top.ToString());
+        var bottom = await CreateGroupAsync(parentId: middle.ToString());
+        await _db.Users.SetUserGroupsAsync(joining, [bottom], _ct);
+        await _db.Groups.DeleteAsync(middle, _ct);
+
+        Assert.Equal(new[] { solo, bottom }.Order(), (await _db.Users.GetUserEffectiveGroupsAsync(joining, _ct)).Select(g => g.Id!.Value).Order());
+    }
+
+    [Fact]
     public async Task AgentLimitsHoldForWholeListsAndZeroMeansNoLimitForOneLink()
     {
         var user = await CreateUserAsync(maxAgents: 2);

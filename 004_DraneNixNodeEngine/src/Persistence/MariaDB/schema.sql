@@ -1,5 +1,7 @@
 -- The directory's tables, as the MariaDB repositories read and write them. Ids of users and groups
 -- are BINARY(16) in the byte order GuidBinary writes; agent ids are the agents' own strings.
+-- The repositories delete only a user's, group's or category's own row; the foreign keys below
+-- remove the link rows that name it.
 
 CREATE TABLE AgentCategory (
     Id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -13,7 +15,8 @@ CREATE TABLE AgentCategory (
 CREATE TABLE AgentCategoryAgent (
     CategoryId BIGINT NOT NULL,
     AgentId VARCHAR(255) NOT NULL,
-    PRIMARY KEY (CategoryId, AgentId)
+    PRIMARY KEY (CategoryId, AgentId),
+    FOREIGN KEY (CategoryId) REFERENCES AgentCategory (Id) ON DELETE CASCADE
 );
 
 CREATE TABLE Groups (
@@ -34,7 +37,9 @@ CREATE TABLE Groups (
 CREATE TABLE GroupHierarchy (
     ParentGroupId BINARY(16) NOT NULL,
     ChildGroupId BINARY(16) NOT NULL,
-    PRIMARY KEY (ParentGroupId, ChildGroupId)
+    PRIMARY KEY (ParentGroupId, ChildGroupId),
+    FOREIGN KEY (ParentGroupId) REFERENCES Groups (Id) ON DELETE CASCADE,
+    FOREIGN KEY (ChildGroupId) REFERENCES Groups (Id) ON DELETE CASCADE
 );
 
 CREATE TABLE Users (
@@ -65,18 +70,22 @@ CREATE TABLE Users (
 CREATE TABLE UserGroups (
     UserId BINARY(16) NOT NULL,
     GroupId BINARY(16) NOT NULL,
-    PRIMARY KEY (UserId, GroupId)
+    PRIMARY KEY (UserId, GroupId),
+    FOREIGN KEY (UserId) REFERENCES Users (Id) ON DELETE CASCADE,
+    FOREIGN KEY (GroupId) REFERENCES Groups (Id) ON DELETE CASCADE
 );
 
 CREATE TABLE AgentGroups (
     AgentId VARCHAR(255) NOT NULL,
     GroupId BINARY(16) NOT NULL,
-    PRIMARY KEY (AgentId, GroupId)
+    PRIMARY KEY (AgentId, GroupId),
+    FOREIGN KEY (GroupId) REFERENCES Groups (Id) ON DELETE CASCADE
 );
 
 CREATE TABLE AgentUsers (
     AgentId VARCHAR(255) NOT NULL,
     UserId BINARY(16) NOT NULL,
     Sid VARCHAR(255) NULL,
-    PRIMARY KEY (AgentId, UserId)
+    PRIMARY KEY (AgentId, UserId),
+    FOREIGN KEY (UserId) REFERENCES Users (Id) ON DELETE CASCADE
 );
