@@ -459,6 +459,9 @@ public sealed class WslLifecycleService
             RedirectStandardInput = stdIn is not null,
             UseShellExecute = false,
             CreateNoWindow = true,
+            // wsl.exe writes its own output as UTF-16 unless WSL_UTF8 is set; with it, that output
+            // reads as UTF-8 like the output of the commands it runs in a distribution.
+            Environment = { ["WSL_UTF8"] = "1" },
         };
 
         foreach (string arg in arguments)
