@@ -69,4 +69,33 @@ public class GroupServiceTests
         Assert.Equal(grandChild, Find(Find(byCategory.Children, child).Children, grandChild).Group.Id);
         Assert.Single(byCategory.Children);
     }
+
+    [Fact]
+    public async Task EveryWalkEndsOnAParentCycleUnderARoot()
+    {
+        var root = await CreateGroupAsync();
+        var looped = await CreateGroupAsync(root);
+        var first = await CreateGroupAsync(looped);
+        var second = await CreateGroupAsync(looped);
+        await _db.Groups.SetChildGroupsAsync(first, [looped], _ct);
+        await _db.Groups.SetChildGroupsAsync(second, [looped], _ct);
+        var category = Guid.NewGuid();
+        foreach (var id in new[] { root, looped, first, second })
+            await MariaDbDirectory.ExecuteAsync("UPDATE Groups SET CategoryId = @CategoryId WHERE Id = @Id",
+                ("@CategoryId", GuidBinary.ToBytes(category)), ("@Id", GuidBinary.ToBytes(id)));
+        var user = await _db.Users.CreateAsync(new UserEntity { Name = MariaDbDirectory.Unique("user") }, _ct);
+        await _db.Users.SetUserGroupsAsync(user, [looped], _ct);
+        await _db.Groups.SetGroupAgentAsync(root, "root-agent", _ct);
+        // Each walk must end; a walk that repeats the cycle would keep the query running.
+        var (full, byCategory, effectiveGroups, effectiveAgents) = await Task.Run(async () => (
+            await _db.Groups.GetFullTreeAsync(_ct),
+            await _db.Groups.GetFullTreeByCategoryIdAsync(category, _ct),
+            await _db.Users.GetUserEffectiveGroupsAsync(user, _ct),
+            await _db.Users.GetUserEffectiveAgentsAsync(user, _ct))).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Contains(full, n => n.Group.Id == root);
+        Assert.Equal(root, Assert.Single(byCategory).Group.Id);
+        Assert.Equal(new[] { root, looped, first, second }.Order(), effectiveGroups.Select(g => g.Id!.Value).Order());
+        Assert.Equal(["root-agent"], effectiveAgents);
+    }
 }

@@ -369,7 +369,7 @@ WITH RECURSIVE group_tree AS (
           WHERE gh.ChildGroupId = g.Id
       )
 
-    UNION ALL
+    UNION
 
     -- дочерние группы внутри той же категории
     SELECT 
@@ -403,9 +403,10 @@ FROM group_tree;
             GroupEntity entity = _mapper.Map(reader);
             Guid id = entity.Id!.Value;
 
-            // A group with several parents comes back once per path through the hierarchy. Only
-            // the first row's entity is kept, while parents[id] is overwritten, so the node ends
-            // up under the parent from its last row.
+            // A group with several parents comes back once per parent; UNION drops a row already
+            // read, so a parent cycle ends the recursion. Only the first row's entity is kept,
+            // while parents[id] is overwritten, so the node ends up under the parent from its last
+            // row.
             if (!nodes.ContainsKey(id))
             {
                 nodes[id] = new GroupNode
@@ -480,7 +481,7 @@ WITH RECURSIVE group_tree AS (
         WHERE gh.ChildGroupId = g.Id
     )
 
-    UNION ALL
+    UNION
 
     SELECT 
         child.*,

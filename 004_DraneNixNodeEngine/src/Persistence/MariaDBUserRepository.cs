@@ -379,15 +379,15 @@ public sealed class MariaDBUserRepository : IUserRepository
 
         // Starts from the groups the user belongs to directly and walks ChildGroupId to
         // ParentGroupId upward. The result is the direct groups plus every ancestor group. UNION
-        // ALL keeps repeats while walking, and DISTINCT in the outer query removes groups reached
-        // by more than one path.
+        // walks each group once, so a group reached by more than one path, or again through a
+        // parent cycle, is neither repeated nor walked again.
         const string sql = """
                            WITH RECURSIVE GroupTree AS (
                                SELECT ug.GroupId
                                FROM UserGroups ug
                                WHERE ug.UserId = @UserId
 
-                               UNION ALL
+                               UNION
 
                                SELECT gh.ParentGroupId
                                FROM GroupHierarchy gh
@@ -489,7 +489,7 @@ public sealed class MariaDBUserRepository : IUserRepository
                                FROM UserGroups ug
                                WHERE ug.UserId = @UserId
 
-                               UNION ALL
+                               UNION
 
                                SELECT gh.ParentGroupId
                                FROM GroupHierarchy gh
