@@ -140,4 +140,14 @@ public class WiFiPolicyTests
         var error = Assert.Throws<Win32Exception>(() => client.DeleteProfile(_interfaces[0], "missing"));
         Assert.Equal(1168, error.NativeErrorCode);
     }
+
+    [Fact]
+    public void AProfileForOneUserIsSetAsAPerUserProfile()
+    {
+        using var client = new NativeWifiClient();
+
+        client.SetProfile(_interfaces[0], "<WLANProfile><name>Home</name></WLANProfile>", allUsers: false);
+
+        Assert.Equal("2", File.ReadAllText(Path.Combine(WlanFolder, _interfaces[0].ToString(), ".Home.flags")).Trim());
+    }
 }

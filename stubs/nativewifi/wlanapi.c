@@ -2,7 +2,9 @@
  * Stand-in for Windows' Native Wifi client (wlanapi.dll), exporting the calls NativeWifiClient
  * makes, with the struct layouts it marshals. The wireless interfaces are the subfolders, named by
  * GUID, of the folder the setting DRANENIX_WLAN_DIR names; each profile is a file in its interface's
- * folder, named by the profile's <name> and holding its XML as UTF-8.
+ * folder, named by the profile's <name> and holding its XML as UTF-8. The flags a profile was set
+ * with (1 group policy, 2 per-user; 0, all users, is not written) are kept beside it in .<name>.flags
+ * and reported in the profile list, as Native Wifi reports them.
  * Build: gcc -shared -fPIC -o wlanapi.dll wlanapi.c
  */
 #include <dirent.h>
@@ -85,6 +87,13 @@ static char *profile_path(const char *dir, const char *name)
     return path;
 }
 
+static char *flags_path(const char *dir, const char *name)
+{
+    char *path = malloc(strlen(dir) + strlen(name) + 10);
+    sprintf(path, "%s/.%s.flags", dir, name);
+    return path;
+}
+
 int WlanOpenHandle(uint32_t version, void *reserved, uint32_t *negotiated, void **handle)
 {
     struct stat st;
@@ -124,7 +133,6 @@ int WlanGetProfileList(void *handle, const GUID *guid, void *reserved, WLAN_PROF
     char *path = interface_dir(guid);
     if (!path) return ERROR_NOT_FOUND;
     DIR *dir = opendir(path);
-    free(path);
     WLAN_PROFILE_INFO_LIST *result = calloc(1, sizeof *result);
     struct dirent *entry;
     while (dir && result && (entry = readdir(dir))) {
@@ -133,7 +141,12 @@ int WlanGetProfileList(void *handle, const GUID *guid, void *reserved, WLAN_PROF
         WLAN_PROFILE_INFO *item = &result->items[result->count++];
         to_utf16(entry->d_name, item->name);
         item->flags = 0;
+        char *flags = flags_path(path, entry->d_name);
+        FILE *file = fopen(flags, "r");
+        if (file) { if (fscanf(file, "%u", &item->flags) != 1) item->flags = 0; fclose(file); }
+        free(flags);
     }
+    free(path);
     if (dir) closedir(dir);
     if (!result) return ERROR_NOT_ENOUGH_MEMORY;
     *list = result;
@@ -152,12 +165,18 @@ int WlanSetProfile(void *handle, const GUID *guid, uint32_t flags, const uint16_
         *reason = 1;
         rc = ERROR_INVALID_PARAMETER;
     } else {
-        char *name = strndup(start + 6, end - start - 6), *path = profile_path(dir, name);
+        char *name = strndup(start + 6, end - start - 6), *path = profile_path(dir, name), *flags_file = flags_path(dir, name);
         struct stat st;
         FILE *file;
         if (!overwrite && stat(path, &st) == 0) rc = ERROR_ALREADY_EXISTS;
         else if (!(file = fopen(path, "w"))) rc = ERROR_INVALID_PARAMETER;
-        else { fputs(text, file); fclose(file); }
+        else {
+            fputs(text, file);
+            fclose(file);
+            remove(flags_file);
+            if (flags && (file = fopen(flags_file, "w"))) { fprintf(file, "%u\n", flags); fclose(file); }
+        }
+        free(flags_file);
         free(path);
         free(name);
     }
@@ -170,8 +189,10 @@ int WlanDeleteProfile(void *handle, const GUID *guid, const uint16_t *name, void
 {
     char *dir = interface_dir(guid);
     if (!dir) return ERROR_NOT_FOUND;
-    char *text = to_utf8(name), *path = profile_path(dir, text);
+    char *text = to_utf8(name), *path = profile_path(dir, text), *flags = flags_path(dir, text);
     int rc = remove(path) == 0 ? 0 : ERROR_NOT_FOUND;
+    remove(flags);
+    free(flags);
     free(path);
     free(text);
     free(dir);

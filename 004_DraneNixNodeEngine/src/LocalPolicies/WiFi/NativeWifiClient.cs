@@ -159,12 +159,12 @@ public sealed class NativeWifiClient : IDisposable
 
     public void SetProfile(Guid interfaceGuid, string profileXml, bool allUsers)
     {
-        // With 0 the profile is written for all users; WLAN_PROFILE_GROUP_POLICY marks it as a
-        // policy profile.
+        // With 0 the profile is written for all users; WLAN_PROFILE_USER makes it a per-user
+        // profile.
         const uint WLAN_PROFILE_ALL_USERS = 0;
-        const uint WLAN_PROFILE_GROUP_POLICY = 1;
+        const uint WLAN_PROFILE_USER = 2;
 
-        var flags = allUsers ? WLAN_PROFILE_ALL_USERS : WLAN_PROFILE_GROUP_POLICY;
+        var flags = allUsers ? WLAN_PROFILE_ALL_USERS : WLAN_PROFILE_USER;
 
         // bOverwrite true replaces an existing profile of the same name instead of failing.
         var rc = WlanSetProfile(
