@@ -82,4 +82,21 @@ public class LocalAccountTests
         Assert.Throws<InvalidOperationException>(() => _logonTimes.GetPermittedLogonTimes("S-1-5-21-0-0-0-1"));
         Assert.Throws<InvalidOperationException>(() => _logonTimes.SetPermittedLogonTimes("S-1-5-21-0-0-0-1", slots));
     }
+
+    [Fact]
+    public void LogonHoursReadTheBitmapInTheHostsBitOrder()
+    {
+        var user = CreateUser();
+        // Bit 0 of byte 0 is Sunday 0:00; byte 4 and the two low bits of byte 5 are Monday 8:00-18:00.
+        user.PermittedLogonTimes = new byte[21];
+        user.PermittedLogonTimes[4] = 0xFF;
+        user.PermittedLogonTimes[5] = 0x03;
+        user.Save();
+
+        var slot = Assert.Single(_logonTimes.GetPermittedLogonTimes(user.Sid!.Value));
+        _logonTimes.SetPermittedLogonTimes(user.Sid.Value, [slot]);
+
+        Assert.Equal((Day.Monday, TimeSpan.FromHours(8), TimeSpan.FromHours(18)), (slot.Day, slot.Start, slot.End));
+        Assert.Equal(user.PermittedLogonTimes, UserPrincipal.FindByIdentity(user.Context, IdentityType.Sid, user.Sid.Value)!.PermittedLogonTimes);
+    }
 }

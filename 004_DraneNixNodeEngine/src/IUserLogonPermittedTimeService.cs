@@ -31,8 +31,8 @@ public interface IUserLogonPermittedTimeService
     }
 
     /// <summary>
-    /// Writes the 21-byte bitmap, 24 one-hour bits a day, most-significant bit first in each byte;
-    /// every hour a slot touches is allowed.
+    /// Writes the 21-byte bitmap, 24 one-hour bits a day, least-significant bit first in each byte
+    /// as Windows reads it (bit 0 of byte 0 is Sunday 0:00); every hour a slot touches is allowed.
     /// </summary>
     public static byte[] BuildPermittedLogonTimes(IEnumerable<LogonTimeSlot> slots)
     {
@@ -43,7 +43,7 @@ public interface IUserLogonPermittedTimeService
             for (int hour = (int)slot.Start.TotalHours; hour < slot.End.TotalHours; hour++)
             {
                 int bitIndex = (int)slot.Day * 24 + hour;
-                bits[bitIndex / 8] |= (byte)(1 << (7 - (bitIndex % 8)));
+                bits[bitIndex / 8] |= (byte)(1 << (bitIndex % 8));
             }
         }
 

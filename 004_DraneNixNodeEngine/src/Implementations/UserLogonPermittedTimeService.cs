@@ -73,13 +73,13 @@ namespace DraneNix.NodeEngine.Implementations
  
                 for (int slot = 0; slot < 24; slot++)
                 {
-                    // Bits are numbered most-significant first in each byte. Example: day 1, slot
-                    // 3 gives bit 27, byte 3, bit 7-3=4.
+                    // Bits are numbered least-significant first in each byte, as Windows stores
+                    // them. Example: day 1, slot 3 gives bit 27, byte 3, bit 3.
                     int bitIndex = day * 24 + slot;
                     int byteIndex = bitIndex / 8;
                     // The bit order assumed here must match the order BuildPermittedLogonTimes
                     // writes, or the slots read back will not match the slots that were set.
-                    int bitInByte = 7 - (bitIndex % 8);
+                    int bitInByte = bitIndex % 8;
  
                     bool allowed = (bits[byteIndex] & (1 << bitInByte)) != 0;
  
