@@ -28,7 +28,10 @@ public enum GroupScope
     Universal
 }
 
-public class PrincipalContext
+/// <summary>
+/// Disposing a context, or a principal, makes a later save or delete through it throw, as on Windows.
+/// </summary>
+public class PrincipalContext : IDisposable
 {
     public PrincipalContext(ContextType contextType)
     {
@@ -36,9 +39,13 @@ public class PrincipalContext
     }
 
     public ContextType ContextType { get; }
+
+    internal bool IsDisposed { get; private set; }
+
+    public void Dispose() => IsDisposed = true;
 }
 
-public abstract class Principal
+public abstract class Principal : IDisposable
 {
     private static readonly object Sync = new();
     private static readonly Dictionary<string, Principal> Store = new(StringComparer.OrdinalIgnoreCase);
@@ -56,12 +63,19 @@ public abstract class Principal
     public string? Description { get; set; }
     public SecurityIdentifier? Sid { get; private set; }
 
+    private bool _disposed;
+
+    public void Dispose() => _disposed = true;
+
+    private void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed || Context.IsDisposed, this);
+
     /// <summary>
     /// Stores a new principal under a new machine SID, or writes a found one back; a SAM name that
     /// another principal holds fails.
     /// </summary>
     public void Save()
     {
+        ThrowIfDisposed();
         lock (Sync)
         {
             if (Store.Values.Any(p => !Equals(p.Sid, Sid) && string.Equals(p.SamAccountName, SamAccountName, StringComparison.OrdinalIgnoreCase)))
@@ -71,7 +85,7 @@ public abstract class Principal
 
             Sid ??= new SecurityIdentifier($"{MachinePrefix}-{_nextRid++}");
             Name ??= SamAccountName;
-            Store[Sid.Value] = Copy();
+            Store[Sid.Value] = Copy(Context);
         }
     }
 
@@ -80,6 +94,7 @@ public abstract class Principal
     /// </summary>
     public void Delete()
     {
+        ThrowIfDisposed();
         lock (Sync)
         {
             if (Sid is null || !Store.Remove(Sid.Value))
@@ -94,11 +109,11 @@ public abstract class Principal
         }
     }
 
-    protected abstract Principal CopyCore();
+    protected abstract Principal CopyCore(PrincipalContext context);
 
-    private Principal Copy()
+    private Principal Copy(PrincipalContext context)
     {
-        var copy = CopyCore();
+        var copy = CopyCore(context);
         copy.SamAccountName = SamAccountName;
         copy.Name = Name;
         copy.Description = Description;
@@ -106,7 +121,10 @@ public abstract class Principal
         return copy;
     }
 
-    protected static T? Find<T>(IdentityType identityType, string identityValue) where T : Principal
+    /// <summary>
+    /// A found principal is a copy bound to the context it was found through.
+    /// </summary>
+    protected static T? Find<T>(PrincipalContext context, IdentityType identityType, string identityValue) where T : Principal
     {
         lock (Sync)
         {
@@ -117,7 +135,7 @@ public abstract class Principal
                 _ => string.Equals(p.SamAccountName, identityValue, StringComparison.OrdinalIgnoreCase)
             });
 
-            return (T?)found?.Copy();
+            return (T?)found?.Copy(context);
         }
     }
 }
@@ -131,9 +149,9 @@ public class UserPrincipal : Principal
     public byte[]? PermittedLogonTimes { get; set; }
 
     public static UserPrincipal? FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue) =>
-        Find<UserPrincipal>(identityType, identityValue);
+        Find<UserPrincipal>(context, identityType, identityValue);
 
-    protected override Principal CopyCore() => new UserPrincipal(Context) { PermittedLogonTimes = PermittedLogonTimes?.ToArray() };
+    protected override Principal CopyCore(PrincipalContext context) => new UserPrincipal(context) { PermittedLogonTimes = PermittedLogonTimes?.ToArray() };
 }
 
 public class GroupPrincipal : Principal
@@ -147,9 +165,9 @@ public class GroupPrincipal : Principal
     public PrincipalCollection Members { get; private init; } = new();
 
     public static GroupPrincipal? FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue) =>
-        Find<GroupPrincipal>(identityType, identityValue);
+        Find<GroupPrincipal>(context, identityType, identityValue);
 
-    protected override Principal CopyCore() => new GroupPrincipal(Context)
+    protected override Principal CopyCore(PrincipalContext context) => new GroupPrincipal(context)
     {
         IsSecurityGroup = IsSecurityGroup,
         GroupScope = GroupScope,

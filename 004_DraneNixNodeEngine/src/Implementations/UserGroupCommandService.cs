@@ -32,9 +32,9 @@ namespace DraneNix.NodeEngine.Implementations;
  
          try
          {
-             var ctx = new PrincipalContext(ContextType.Machine);
+             using var ctx = new PrincipalContext(ContextType.Machine);
  
-             var group = new GroupPrincipal(ctx)
+             using var group = new GroupPrincipal(ctx)
              {
                  SamAccountName = request.SamGroupName,
                  Description = request.Description,
@@ -126,12 +126,12 @@ namespace DraneNix.NodeEngine.Implementations;
  
          try
          {
-             var ctx = new PrincipalContext(ContextType.Machine);
+             using var ctx = new PrincipalContext(ContextType.Machine);
  
              // The group is looked up in its own principal context and the user in this one; both
              // refer to the same machine store.
              var group = FindGroupBySamName(samGroupName);
-             var user = FindUserBySamName(ctx, userSamAccountName);
+             using var user = FindUserBySamName(ctx, userSamAccountName);
  
              // The membership check skips Save when the user is already present, avoiding a write
              // and a duplicate-member error.
@@ -164,10 +164,10 @@ namespace DraneNix.NodeEngine.Implementations;
  
          try
          {
-             var ctx = new PrincipalContext(ContextType.Machine);
+             using var ctx = new PrincipalContext(ContextType.Machine);
  
              var group = FindGroupBySamName(samGroupName);
-             var user = FindUserBySamName(ctx, userSamAccountName);
+             using var user = FindUserBySamName(ctx, userSamAccountName);
  
              if (group.Members.Contains(user))
              {
