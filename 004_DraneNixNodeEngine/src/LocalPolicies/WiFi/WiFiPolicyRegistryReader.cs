@@ -24,7 +24,8 @@ public sealed class WiFiPolicyRegistryReader : IWiFiPolicyReader
         var effective = new WiFiPolicySnapshot
         {
             AllowWiFi = machine.AllowWiFi ?? user.AllowWiFi,
-            ManagedWiFiProfilesPayload = machine.ManagedWiFiProfilesPayload ?? user.ManagedWiFiProfilesPayload,
+            // A blank payload counts as not configured, as in HasAnyValue, so the user's one is used.
+            ManagedWiFiProfilesPayload = string.IsNullOrWhiteSpace(machine.ManagedWiFiProfilesPayload) ? user.ManagedWiFiProfilesPayload : machine.ManagedWiFiProfilesPayload,
             AllowUnmanagedWiFi = machine.AllowUnmanagedWiFi ?? user.AllowUnmanagedWiFi,
             AllowOpenWiFiAutoConnect = machine.AllowOpenWiFiAutoConnect ?? user.AllowOpenWiFiAutoConnect,
             AllowWiFiHotspotAndTethering = machine.AllowWiFiHotspotAndTethering ?? user.AllowWiFiHotspotAndTethering,
