@@ -15,6 +15,15 @@ public class GroupServiceTests
         return group.Id!.Value;
     }
 
+    private static async Task<Guid> PutInNewCategoryAsync(params Guid[] groups)
+    {
+        var category = Guid.NewGuid();
+        foreach (var id in groups)
+            await MariaDbDirectory.ExecuteAsync("UPDATE Groups SET CategoryId = @CategoryId WHERE Id = @Id",
+                ("@CategoryId", GuidBinary.ToBytes(category)), ("@Id", GuidBinary.ToBytes(id)));
+        return category;
+    }
+
     private static GroupNode Find(IEnumerable<GroupNode> forest, Guid id) =>
         forest.Single(n => n.Group.Id == id);
 
@@ -56,10 +65,7 @@ public class GroupServiceTests
         var child = await CreateGroupAsync(root);
         var grandChild = await CreateGroupAsync(child);
         var outside = await CreateGroupAsync(root);
-        var category = Guid.NewGuid();
-        foreach (var id in new[] { root, child, grandChild })
-            await MariaDbDirectory.ExecuteAsync("UPDATE Groups SET CategoryId = @CategoryId WHERE Id = @Id",
-                ("@CategoryId", GuidBinary.ToBytes(category)), ("@Id", GuidBinary.ToBytes(id)));
+        var category = await PutInNewCategoryAsync(root, child, grandChild);
 
         var full = Find(await _db.Groups.GetFullTreeAsync(_ct), root);
         var byCategory = Assert.Single(await _db.Groups.GetFullTreeByCategoryIdAsync(category, _ct));
@@ -79,10 +85,7 @@ public class GroupServiceTests
         var second = await CreateGroupAsync(looped);
         await _db.Groups.SetChildGroupsAsync(first, [looped], _ct);
         await _db.Groups.SetChildGroupsAsync(second, [looped], _ct);
-        var category = Guid.NewGuid();
-        foreach (var id in new[] { root, looped, first, second })
-            await MariaDbDirectory.ExecuteAsync("UPDATE Groups SET CategoryId = @CategoryId WHERE Id = @Id",
-                ("@CategoryId", GuidBinary.ToBytes(category)), ("@Id", GuidBinary.ToBytes(id)));
+        var category = await PutInNewCategoryAsync(root, looped, first, second);
         var user = await _db.Users.CreateAsync(new UserEntity { Name = MariaDbDirectory.Unique("user") }, _ct);
         await _db.Users.SetUserGroupsAsync(user, [looped], _ct);
         await _db.Groups.SetGroupAgentAsync(root, "root-agent", _ct);
