@@ -39,7 +39,7 @@ CREATE DATABASE dranenix;
 CREATE USER 'dranenix'@'127.0.0.1' IDENTIFIED BY 'dranenix';
 GRANT ALL ON dranenix.* TO 'dranenix'@'127.0.0.1';
 SQL
-mariadb --socket="$work/db.sock" -uroot dranenix < 004_DraneNixNodeEngine/src/Persistence/MariaDB/schema.sql
+mariadb --socket="$work/db.sock" -uroot dranenix < DraneNix.NodeEngine/src/Persistence/MariaDB/schema.sql
 export DRANENIX_MARIADB="Server=127.0.0.1;Port=$port;Database=dranenix;User ID=dranenix;Password=dranenix"
 export PATH="$PWD/stubs/wsl:$PATH" DRANENIX_WSL_STATE="$work/wsl" DRANENIX_EVENTLOG_DIR="$work/eventlog"
 mkdir -p "$work/native" "$work/wlan"
