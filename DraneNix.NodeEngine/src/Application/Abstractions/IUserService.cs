@@ -56,7 +56,7 @@ public interface IUserService
     /// </summary>
     Task SetUserAgentAsync(Guid userId, string agentId, string? userSid, CancellationToken ct);
     Task UpdateUserAgentAsync(Guid userId, string agentId, string? userSid, CancellationToken ct);
-    Task DeleteUserAgentAsync(Guid userId, string agrntId, CancellationToken ct);
+    Task DeleteUserAgentAsync(Guid userId, string agentId, CancellationToken ct);
 
     /// <summary>
     /// Looks up the user from a SID as seen on a particular agent, since a SID alone is tied to

@@ -18,7 +18,7 @@ public interface IAgentCategoryRepository
     /// Returns a single id, so each agent is expected to belong to one category.
     /// </summary>
     Task<long> GetCategoryByAgent(string agentId, CancellationToken ct);
-    Task<bool> IsExistsAgentCategoryAgent(string agemtId, CancellationToken ct);
+    Task<bool> IsExistsAgentCategoryAgent(string agentId, CancellationToken ct);
     /// <summary>
     /// Replaces the category's whole agent set.
     /// </summary>
