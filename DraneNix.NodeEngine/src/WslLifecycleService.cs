@@ -204,7 +204,7 @@ public sealed class WslLifecycleService
         {
             try
             {
-                distroConfig = await ReadDistroWslConfAsync(distroName!, ct);
+                distroConfig = await ReadDistroWslConfAsync(distroName, ct);
             }
             catch (Exception ex)
             {
@@ -576,7 +576,7 @@ public sealed class WslLifecycleService
         // Zero, negative or null processor counts are left out, so WSL keeps its own default.
         if (limits.Processors is > 0)
         {
-            sb.AppendLine($"processors={limits.Processors!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+            sb.AppendLine($"processors={limits.Processors.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
         }
 
         if (!string.IsNullOrWhiteSpace(limits.Swap))

@@ -49,7 +49,7 @@ public sealed class WiFiPolicyRegistryReader : IWiFiPolicyReader
     private static WiFiPolicySnapshot ReadMachinePolicy()
     {
         using var subKey = Registry.LocalMachine.OpenSubKey(WiFiPolicySnapshot.PolicyRelativePath, writable: false);
-        return ReadSnapshot(subKey, @"HKLM\Software\Policies\DraneNix\WiFi");
+        return ReadSnapshot(subKey, $@"HKLM\{WiFiPolicySnapshot.PolicyRelativePath}");
     }
 
     private static WiFiPolicySnapshot ReadUserPolicy(SecurityIdentifier sid)
